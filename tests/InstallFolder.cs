@@ -25,7 +25,7 @@ namespace ZalriDor.Tests
             string built = AppDomain.CurrentDomain.BaseDirectory;
             Directory.CreateDirectory(Path.Combine(Dir, "Drivers"));
             foreach (string file in new[] { "InstallHost.exe", "MorphDriverInstallClass.dll", "MorphDriverUninstall3.dll",
-                                            "MorphVOXPro.exe", "browser.exe", @"Drivers/SBDriverInstaller.exe" })
+                                            "MorphVOXPro.exe", "browser.exe", "Drivers/SBDriverInstaller.exe" })
                 File.Copy(Path.Combine(built, file), Path.Combine(Dir, file));
         }
 

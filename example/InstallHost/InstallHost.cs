@@ -41,15 +41,15 @@ namespace ZalriDor.Example
             string statePath = Path.ChangeExtension(assemblyPath, ".InstallState");
             BinaryFormatter formatter = new BinaryFormatter();
             IDictionary state = new Hashtable();
-            if (uninstall && File.Exists(statePath))
-            {
-                using (Stream stream = File.OpenRead(statePath))
-                    state = (IDictionary)formatter.Deserialize(stream);
-            }
-            else if (!uninstall)
+            if (!uninstall)
             {
                 // The product's setup writes its registry keys before its custom actions run.
                 Registry.LocalMachine.CreateSubKey(@"SOFTWARE\ZalriDor\InstallInfo").Close();
+            }
+            else if (File.Exists(statePath))
+            {
+                using (Stream stream = File.OpenRead(statePath))
+                    state = (IDictionary)formatter.Deserialize(stream);
             }
 
             foreach (Type type in Assembly.LoadFrom(assemblyPath).GetTypes())
