@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Xml.Linq;
 using Xunit;
 
@@ -31,7 +33,11 @@ namespace ZalriDor.Tests
 
         // Runs a program of the install folder under mono, from that folder, with this registry;
         // returns what it and the programs it starts print.
-        public string Run(string exe, params string[] args)
+        public string Run(string exe, params string[] args) { return Run(null, exe, args); }
+
+        // With a box's title, runs it on a display of its own and answers that box when it shows;
+        // with none, without a display, where a message box throws.
+        string Run(string box, string exe, string[] args)
         {
             ProcessStartInfo info = new ProcessStartInfo("mono", exe + " " + string.Join(" ", args));
             info.WorkingDirectory = Dir;
@@ -40,16 +46,65 @@ namespace ZalriDor.Tests
             info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(root, "reg");
             info.EnvironmentVariables["HOME"] = Path.Combine(root, "home");
             info.EnvironmentVariables.Remove("DISPLAY");
-            using (Process process = Process.Start(info))
+            Process display = null;
+            if (box != null)
             {
-                string output = process.StandardOutput.ReadToEnd();
-                process.WaitForExit();
-                Assert.True(process.ExitCode == 0, exe + " exited with " + process.ExitCode + ": " + output);
-                return output;
+                display = Start("Xvfb", "-displayfd 1 -nolisten tcp", null);
+                info.EnvironmentVariables["DISPLAY"] = ":" + display.StandardOutput.ReadLine();
+            }
+            try
+            {
+                using (Process process = Process.Start(info))
+                {
+                    Task<string> output = process.StandardOutput.ReadToEndAsync();
+                    if (box != null)
+                        Assert.True(AnswerBox(box, info.EnvironmentVariables["DISPLAY"], process), "no box \"" + box + "\" showed");
+                    process.WaitForExit();
+                    Assert.True(process.ExitCode == 0, exe + " exited with " + process.ExitCode + ": " + output.Result);
+                    return output.Result;
+                }
+            }
+            finally
+            {
+                if (display != null)
+                {
+                    display.Kill();
+                    display.WaitForExit();
+                }
             }
         }
 
+        static bool AnswerBox(string title, string display, Process process)
+        {
+            while (!process.HasExited)
+            {
+                Process search = Start("xdotool", "search --name \"^" + title + "$\"", display);
+                string window = search.StandardOutput.ReadLine();
+                search.WaitForExit();
+                if (window != null)
+                {
+                    Start("xdotool", "key --window " + window + " Return", display).WaitForExit();
+                    return true;
+                }
+                Thread.Sleep(100);
+            }
+            return false;
+        }
+
+        static Process Start(string program, string args, string display)
+        {
+            ProcessStartInfo info = new ProcessStartInfo(program, args);
+            info.UseShellExecute = false;
+            info.RedirectStandardOutput = true;
+            info.RedirectStandardError = true;
+            if (display != null)
+                info.EnvironmentVariables["DISPLAY"] = display;
+            return Process.Start(info);
+        }
+
         public string Host(params string[] args) { return Run("InstallHost.exe", args); }
+
+        public string HostAnsweringBox(string box, params string[] args) { return Run(box, "InstallHost.exe", args); }
 
         string KeyDir(string key)
         {

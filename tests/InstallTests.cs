@@ -37,18 +37,24 @@ namespace ZalriDor.Tests
             }
         }
 
-        [Fact]
-        public void AFailedDriverInstallLeavesTheCountUnset()
+        [Theory]
+        [InlineData(false, "Driver Installation Error")]  // the driver installer fails
+        [InlineData(true, "Installation Error")]          // it cannot be started: it is missing
+        public void AFailedDriverInstallWarnsAndLeavesTheCountUnset(bool missing, string box)
         {
             using (InstallFolder folder = new InstallFolder())
             {
                 string driver = Path.Combine(folder.Dir, "Drivers/SBDriverInstaller.exe");
-                File.WriteAllText(driver, "#!/bin/sh\necho driver failed\nexit 3\n");
-                Process.Start("chmod", "+x " + driver).WaitForExit();
+                File.Delete(driver);
+                if (!missing)
+                {
+                    File.WriteAllText(driver, "#!/bin/sh\necho driver failed\nexit 3\n");
+                    Process.Start("chmod", "+x " + driver).WaitForExit();
+                }
 
-                string output = folder.Host("MorphDriverInstallClass.dll");
+                string output = folder.HostAnsweringBox(box, "MorphDriverInstallClass.dll");
 
-                Assert.Contains("driver failed", output);
+                Assert.Equal(!missing, output.Contains("driver failed"));
                 Assert.Null(folder.GetValue(InstallFolder.InstallInfo, "AudioDriverRefCnt"));
             }
         }

@@ -137,6 +137,7 @@ namespace ZalriDor.MorphInstallClass
             catch (Exception e)
             {
                 string msg = e.Message;
+                MessageBox.Show("Error: " + msg, "Installation Error", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
             return;
         }
