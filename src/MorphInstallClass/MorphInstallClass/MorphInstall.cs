@@ -60,8 +60,8 @@ namespace ZalriDor.MorphInstallClass
                 {
                     basepath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
                 }
-                string subpath1 = Path.Combine(basepath, "Drivers");
-                string driverpath = Path.Combine(subpath1, "SBDriverInstaller.exe");
+                string driversDir = Path.Combine(basepath, "Drivers");
+                string driverpath = Path.Combine(driversDir, "SBDriverInstaller.exe");
 
                 ProcessStartInfo info = new ProcessStartInfo(driverpath);
                 info.UseShellExecute = true;
@@ -70,9 +70,9 @@ namespace ZalriDor.MorphInstallClass
                 info.Verb = "runas";
                 info.Arguments = "i";
 
-                Process sbdidance = Process.Start(info);
-                sbdidance.WaitForExit();
-                int errcode = sbdidance.ExitCode;
+                Process driverInstaller = Process.Start(info);
+                driverInstaller.WaitForExit();
+                int errcode = driverInstaller.ExitCode;
                 if (errcode == 1 || errcode == 0x0 )
                 {
                     // success
@@ -151,16 +151,16 @@ namespace ZalriDor.MorphInstallClass
                                         "036808B1A8D4B284D9E1FE45F2E725EE",
                                         "B9C5AD61D6B2E7B4C90C4D77E0DD2A62"
                                     };
-            RegistryKey rkCU = Registry.LocalMachine;
-            if (rkCU != null)
+            RegistryKey rkLM = Registry.LocalMachine;
+            if (rkLM != null)
             { 
                 foreach (string upgradecode in upgradecodes)
                 {
-                    RegistryKey rkSubKey = rkCU.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UpgradeCodes", true);
-                    if (rkSubKey != null)
+                    RegistryKey rkCodesKey = rkLM.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UpgradeCodes", true);
+                    if (rkCodesKey != null)
                     {
-                        RegistryKey rkSubKey2 = rkSubKey.OpenSubKey(upgradecode);
-                        if (rkSubKey2 != null)
+                        RegistryKey rkCodeKey = rkCodesKey.OpenSubKey(upgradecode);
+                        if (rkCodeKey != null)
                         {
                             bSharing = true;
                             break;
