@@ -7,8 +7,6 @@ using System.Reflection;
 using System.IO;
 using Microsoft.Win32;
 
-#pragma warning disable 168
-
 namespace ZalriDor.MorphInstallClass
 {
     [RunInstaller(true)]
@@ -73,7 +71,7 @@ namespace ZalriDor.MorphInstallClass
                 Process driverInstaller = Process.Start(info);
                 driverInstaller.WaitForExit();
                 int errcode = driverInstaller.ExitCode;
-                if (errcode == 1 || errcode == 0x0 )
+                if (errcode == 1 || errcode == 0)
                 {
                     // success
                     // Increment ref count
@@ -136,8 +134,7 @@ namespace ZalriDor.MorphInstallClass
             }
             catch (Exception e)
             {
-                string msg = e.Message;
-                MessageBox.Show("Error: " + msg, "Installation Error", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                MessageBox.Show("Error: " + e.Message, "Installation Error", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
             return;
         }
