@@ -65,15 +65,15 @@ namespace ZalriDor.MorphDriverUninstall3
             string dir = path.Substring(0, path.LastIndexOf(@"\"));
             if (dir.Length == 0)
                 dir = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
-            string tstFile = Path.Combine(dir, _jrStateFile);
-            if (File.Exists(tstFile))
+            string stateFile = Path.Combine(dir, _jrStateFile);
+            if (File.Exists(stateFile))
             {
-                File.Delete(tstFile);
+                File.Delete(stateFile);
             }
-            tstFile = Path.Combine(dir, _fullStateFile);
-            if (File.Exists(tstFile))
+            stateFile = Path.Combine(dir, _fullStateFile);
+            if (File.Exists(stateFile))
             {
-                File.Delete(tstFile);
+                File.Delete(stateFile);
             }
             string link = string.Empty;
             if ("1" == Context.Parameters["IsJr"])
@@ -89,8 +89,8 @@ namespace ZalriDor.MorphDriverUninstall3
             {
                 try
                 {
-                    string path2 = Path.Combine(Path.Combine(dir, "Drivers"), "SBDriverInstaller.exe");
-                    ProcessStartInfo startInfo = new ProcessStartInfo(path2);
+                    string driverPath = Path.Combine(Path.Combine(dir, "Drivers"), "SBDriverInstaller.exe");
+                    ProcessStartInfo startInfo = new ProcessStartInfo(driverPath);
                     startInfo.UseShellExecute = true;
                     startInfo.Verb = "runas";
                     startInfo.Arguments = "u";
@@ -114,11 +114,11 @@ namespace ZalriDor.MorphDriverUninstall3
                 string webLoc = "https://vendor.example/support/UninstallLanding";
                 try
                 {
-                    HttpWebRequest temp_request = (HttpWebRequest)WebRequest.Create(webLoc);
-                    temp_request.Timeout = 5000;
-                    temp_request.AllowAutoRedirect = false;
-                    temp_request.Method = "HEAD";
-                    using (WebResponse response = temp_request.GetResponse())
+                    HttpWebRequest request = (HttpWebRequest)WebRequest.Create(webLoc);
+                    request.Timeout = 5000;
+                    request.AllowAutoRedirect = false;
+                    request.Method = "HEAD";
+                    using (WebResponse response = request.GetResponse())
                     { }
                 }
                 catch
