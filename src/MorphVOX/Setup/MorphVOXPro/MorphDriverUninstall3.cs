@@ -98,7 +98,6 @@ namespace ZalriDor.MorphDriverUninstall3
                     startInfo.CreateNoWindow = true;
                     Process p = Process.Start(startInfo);
                     p.WaitForExit();
-                    int retVal = p.ExitCode;
                     RemoveDefaultDevice();
                 }
                 catch (Exception ex)
